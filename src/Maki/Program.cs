@@ -45,7 +45,13 @@ namespace Maki
             switch (arg)
             {
                 case "--help":
-                    Console.Error.WriteLine("# TODO: Add help command");
+                    Console.WriteLine(VersionFull + "\r\n" +
+                        "--help: Shows these command line arguments." + "\r\n" +
+                        "--list-voices: Lists the installed voices, each followed by '|'." + "\r\n" +
+                        "--list-voices-txt: Writes the installed voices to voices.txt beside the program." + "\r\n" +
+                        "--voice-syntax-wav \"voice|text|file\": Generates a WAVE file on disk." + "\r\n" +
+                        "--voice-syntax-soundcard \"voice|text\": Outputs to the default sound device." + "\r\n" +
+                        "--voice-syntax-console \"voice|text\": Reads the generated audio bytes to the console.");
                     break;
                 case "--list-voices":
                     try
