@@ -18,7 +18,7 @@ namespace Maki
         /// Full path of the running executable, so voices.txt is written beside the program
         /// whatever the working directory is.
         /// </summary>
-        public static readonly string AssemblyFile = Process.GetCurrentProcess().MainModule.FileName;
+        public static readonly string AssemblyFile = typeof(Program).Assembly.Location;
         public static readonly string AssemblyDirectory = Path.GetDirectoryName(AssemblyFile);
         public static readonly int VersionMajor = 3;
         public static readonly string VersionFull = String.Format("Maki v{0} for 32-bit TTS - Created by Sample Author", VersionMajor);
@@ -83,7 +83,7 @@ namespace Maki
                             returned = returned + item.VoiceInfo.Name + "|";
                         }
                         // Replaces any existing voices.txt.
-                        System.IO.File.WriteAllText(AssemblyDirectory + "\\voices.txt", returned);
+                        System.IO.File.WriteAllText(Path.Combine(AssemblyDirectory, "voices.txt"), returned);
                         Console.WriteLine("Successful");
                     }
                     catch (Exception ex)
