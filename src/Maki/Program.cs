@@ -30,6 +30,7 @@ namespace Maki
 
         static void Main(string[] args)
         {
+            Costura.AssemblyLoader.Attach(true);
             if (args.Length == 0)
             {
                 Console.WriteLine(VersionFull + "\r\n" + "Use \"--help\" for command line arguments.");
