@@ -35,6 +35,8 @@ namespace System.Speech.Synthesis
 
     public class SpeechSynthesizer
     {
+        // Read from espeak-ng once: SelectVoice follows a caller's own GetInstalledVoices.
+        private ReadOnlyCollection<InstalledVoice> installedVoices;
         private VoiceInfo voice;
         // Both null: the default audio device.
         private string waveFile;
@@ -42,6 +44,10 @@ namespace System.Speech.Synthesis
 
         public ReadOnlyCollection<InstalledVoice> GetInstalledVoices()
         {
+            if (installedVoices != null)
+            {
+                return installedVoices;
+            }
             var voices = new List<InstalledVoice>();
             var lines = Run("--voices", null).Split('\n');
             // After the header, one voice a line: Pty, Language, Age/Gender, VoiceName, File, other
@@ -54,7 +60,8 @@ namespace System.Speech.Synthesis
                     voices.Add(new InstalledVoice(new VoiceInfo(fields[3], fields[4])));
                 }
             }
-            return voices.AsReadOnly();
+            installedVoices = voices.AsReadOnly();
+            return installedVoices;
         }
 
         public void SelectVoice(string name)
